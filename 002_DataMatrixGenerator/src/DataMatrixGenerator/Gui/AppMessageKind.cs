@@ -1,0 +1,13 @@
+namespace DataMatrixGenerator.Gui
+{
+    /// <summary>
+    /// Category of a message shown to the user, from Info to Question.
+    /// </summary>
+    public enum AppMessageKind
+    {
+        Info,
+        Warning,
+        Error,
+        Question
+    }
+}

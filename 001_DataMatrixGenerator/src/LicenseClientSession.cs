@@ -230,7 +230,18 @@ namespace DataMatrixGenerator
             client.SendTimeout = WriteTimeoutMs;
             client.NoDelay = true;
 
-            IAsyncResult connectResult = client.BeginConnect(LicenseServerHost, LicenseServerPort, null, null);
+            // DATAMARK_LICENSE_SERVER, as host:port, points the client at another server.
+            string host = LicenseServerHost;
+            int port = LicenseServerPort;
+            string serverSetting = Environment.GetEnvironmentVariable("DATAMARK_LICENSE_SERVER");
+            if (!string.IsNullOrEmpty(serverSetting))
+            {
+                int separator = serverSetting.LastIndexOf(':');
+                host = serverSetting.Substring(0, separator);
+                port = int.Parse(serverSetting.Substring(separator + 1));
+            }
+
+            IAsyncResult connectResult = client.BeginConnect(host, port, null, null);
             using (connectResult.AsyncWaitHandle)
             {
                 if (!connectResult.AsyncWaitHandle.WaitOne(ConnectTimeoutMs))

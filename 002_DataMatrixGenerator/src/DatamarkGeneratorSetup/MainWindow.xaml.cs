@@ -2,6 +2,7 @@ using System;
 using System.Text;
 using System.Threading.Tasks;
 using System.Windows;
+using DataMatrixGenerator;
 using DataMatrixGenerator.Gui;
 
 namespace DatamarkGeneratorSetup

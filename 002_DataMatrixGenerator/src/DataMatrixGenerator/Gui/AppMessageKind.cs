@@ -1,13 +1,14 @@
 namespace DataMatrixGenerator.Gui
 {
     /// <summary>
-    /// Category of a message shown to the user, from Info to Question.
+    /// Category of a message shown to the user, from Info to Success.
     /// </summary>
     public enum AppMessageKind
     {
         Info,
         Warning,
         Error,
-        Question
+        Question,
+        Success
     }
 }

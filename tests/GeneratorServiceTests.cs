@@ -82,6 +82,24 @@ namespace DatamarkGenerator.Tests
         }
 
         [Fact]
+        public void MultiPagePdfStoppedMidwayKeepsItsPages()
+        {
+            string input = WriteInput("stopped.txt", "0104650117240408215AAA", "0104650117240408215BBB", "0104650117240408215CCC");
+            using (CancellationTokenSource stop = new CancellationTokenSource())
+            {
+                GenerationSummary summary = GeneratorService.Generate(
+                    new GenerationRequest(input, _directory, OutputFormat.Pdf, true),
+                    _log.Add,
+                    stop.Token,
+                    (processed, total) => { if (processed == 2) stop.Cancel(); });
+
+                Assert.True(summary.WasCancelled);
+                Assert.Equal(2, summary.GeneratedCount);
+                Assert.Equal(2, PdfPageCount(Path.Combine(_directory, "stopped.pdf")));
+            }
+        }
+
+        [Fact]
         public void FreeModeStopsAfterTenCodes()
         {
             string[] codes = Enumerable.Range(1, 12).Select(i => "01046501172404082150" + i.ToString("D2")).ToArray();

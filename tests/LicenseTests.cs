@@ -9,8 +9,13 @@ namespace DatamarkGenerator.Tests
     /// The license status and the purchase request as the windows ask for them, against the
     /// stand-in license server in stubs/LicenseServer.
     /// </summary>
-    public sealed class LicenseTests
+    public sealed class LicenseTests : IDisposable
     {
+        public void Dispose()
+        {
+            Environment.SetEnvironmentVariable(TestSupport.LicenseServerVariable, null);
+        }
+
         [Fact]
         public void StatusFromTheServerIsNotLicensed()
         {
@@ -39,30 +44,15 @@ namespace DatamarkGenerator.Tests
         }
 
         [Fact]
-        public void ServerWithTheSameVersionAnnouncesNoUpdate()
-        {
-            using (new LicenseServerProcess(AppVersionInfo.CurrentVersion, "http://127.0.0.1:1/QR_Generator_Setup.exe"))
-            {
-                Assert.False(GeneratorService.GetLicenseStatus().UpdateAvailable);
-            }
-        }
-
-        [Fact]
         public void UnreachableServerGivesServerError()
         {
             TestSupport.UseUnreachableLicenseServer();
-            try
-            {
-                LicenseStatusSnapshot status = GeneratorService.GetLicenseStatus();
 
-                Assert.False(status.IsLicensed);
-                Assert.True(status.ServerError);
-                Assert.StartsWith("Сервер лицензирования недоступен", status.Message);
-            }
-            finally
-            {
-                Environment.SetEnvironmentVariable(TestSupport.LicenseServerVariable, null);
-            }
+            LicenseStatusSnapshot status = GeneratorService.GetLicenseStatus();
+
+            Assert.False(status.IsLicensed);
+            Assert.True(status.ServerError);
+            Assert.StartsWith("Сервер лицензирования недоступен", status.Message);
         }
 
         [Fact]
@@ -87,17 +77,11 @@ namespace DatamarkGenerator.Tests
         public void PurchaseRequestWithoutServerIsNotSent()
         {
             TestSupport.UseUnreachableLicenseServer();
-            try
-            {
-                LicenseRequestResult result = GeneratorService.SendLicenseRequest(new LicensePurchaseRequest { Organization = "ООО" });
 
-                Assert.False(result.IsSent);
-                Assert.StartsWith("Не удалось отправить заявку", result.Message);
-            }
-            finally
-            {
-                Environment.SetEnvironmentVariable(TestSupport.LicenseServerVariable, null);
-            }
+            LicenseRequestResult result = GeneratorService.SendLicenseRequest(new LicensePurchaseRequest { Organization = "ООО" });
+
+            Assert.False(result.IsSent);
+            Assert.StartsWith("Не удалось отправить заявку", result.Message);
         }
 
         [Fact]

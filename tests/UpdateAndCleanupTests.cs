@@ -11,7 +11,7 @@ namespace DatamarkGenerator.Tests
     public sealed class UpdateAndCleanupTests
     {
         [Fact]
-        public void DownloadedInstallerLandsInTheDataFolder()
+        public void DownloadedInstallerLandsInTheTempFolder()
         {
             byte[] installer = new byte[100000];
             new Random(7).NextBytes(installer);
@@ -19,7 +19,8 @@ namespace DatamarkGenerator.Tests
             {
                 string path = ClientUpdater.DownloadInstaller(prefix + "QR_Generator_Setup.exe");
 
-                Assert.Equal(AppPaths.DownloadedInstallerPath, path);
+                Assert.Equal(Path.Combine(Path.GetTempPath(), AppPaths.InstallerFileName), path);
+                Assert.False(path.StartsWith(AppPaths.DataDirectory));
                 Assert.Equal(installer, File.ReadAllBytes(path));
             }
         }

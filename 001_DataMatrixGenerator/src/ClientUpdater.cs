@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.IO;
 using System.Net;
 
 namespace DataMatrixGenerator
@@ -6,13 +7,13 @@ namespace DataMatrixGenerator
     internal static class ClientUpdater
     {
         /// <summary>
-        /// Downloads the installer named by the license server into the data folder. A failed
-        /// download throws, and its message is shown to the user.
+        /// Downloads the installer named by the license server into the user's temp folder. Not
+        /// into the data folder: the installer's own copy there is read-only for users and is what
+        /// the uninstall entry starts. A failed download throws, and its message is shown to the user.
         /// </summary>
         public static string DownloadInstaller(string url)
         {
-            AppPaths.EnsureDataDirectory();
-            string installerPath = AppPaths.DownloadedInstallerPath;
+            string installerPath = Path.Combine(Path.GetTempPath(), AppPaths.InstallerFileName);
             using (WebClient client = new WebClient())
             {
                 client.DownloadFile(url, installerPath);

@@ -46,6 +46,8 @@ namespace DatamarkGenerator.Tests
             Assert.Contains("<startup>", File.ReadAllText(Path.Combine(AppPaths.InstallDirectory, "DatamarkGeneratorNet45.exe.config")));
             Assert.Equal(InstallerEngine.GetPayloadVersion(), InstallerEngine.GetInstalledVersion());
             Assert.Contains("Установка завершена.", _log);
+            // The uninstall entry's copy lies where only administrators write, not in the data folder.
+            Assert.True(File.Exists(Path.Combine(_programFiles, "Raltanor", "QR_Generator_Setup.exe")));
 
             InstallerEngine.Install(false, _log.Add);
             Assert.Equal(InstallerEngine.GetPayloadVersion(), InstallerEngine.GetInstalledVersion());

@@ -31,6 +31,8 @@ namespace DataMatrixGenerator.Gui
         /// </summary>
         private LicenseStatusSnapshot _lastLicenseStatus;
         private string _lastLicenseError;
+        /// <summary>True while an installer download is awaited; a redraw then leaves the update button alone.</summary>
+        private bool _downloadingUpdate;
 
         public AboutWindow(Window owner, string themeMode, LicenseStatusSnapshot initialStatus, string initialError, Action<LicenseStatusSnapshot, string> onStatusRefreshed)
         {
@@ -94,6 +96,7 @@ namespace DataMatrixGenerator.Gui
             // Disabling the button stops a second click from starting a parallel download while
             // this one is awaited.
             UpdateButton.IsEnabled = false;
+            _downloadingUpdate = true;
             UpdateTextBlock.Text = "Загрузка установщика...";
             Mouse.OverrideCursor = Cursors.Wait;
 
@@ -113,6 +116,7 @@ namespace DataMatrixGenerator.Gui
             // The cursor is reset before branching, so the wait cursor is cleared on both the
             // failure path and the success path.
             Mouse.OverrideCursor = null;
+            _downloadingUpdate = false;
 
             if (error != null)
             {
@@ -269,10 +273,10 @@ namespace DataMatrixGenerator.Gui
             UpdateBorder.Visibility = updateAvailable ? Visibility.Visible : Visibility.Collapsed;
             UpdateButton.Visibility = updateAvailable ? Visibility.Visible : Visibility.Collapsed;
 
-            if (updateAvailable)
+            if (updateAvailable && !_downloadingUpdate)
             {
-                // The button is re-enabled on every redraw, so after a failed download a refresh
-                // makes it clickable again.
+                // The button is re-enabled on every redraw but one made during a download, so
+                // after a failed download a refresh makes it clickable again.
                 UpdateButton.IsEnabled = true;
                 UpdateTextBlock.Text = "Доступна новая версия " + _lastLicenseStatus.LatestVersion + " (установлена " + AppVersionInfo.CurrentVersion + ").";
             }

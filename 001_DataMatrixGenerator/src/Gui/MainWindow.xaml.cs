@@ -312,7 +312,8 @@ namespace DataMatrixGenerator.Gui
 
         /// <summary>
         /// Creates the folder first so the shell has something to open. CreateDirectory does
-        /// nothing if the folder already exists.
+        /// nothing if the folder already exists. A path that can't be made or opened is shown as
+        /// an error instead of escaping the handler.
         /// </summary>
         private void OpenOutputButton_Click(object sender, RoutedEventArgs e)
         {
@@ -322,12 +323,19 @@ namespace DataMatrixGenerator.Gui
                 return;
             }
 
-            Directory.CreateDirectory(path);
-            Process.Start(new ProcessStartInfo
+            try
             {
-                FileName = path,
-                UseShellExecute = true
-            });
+                Directory.CreateDirectory(path);
+                Process.Start(new ProcessStartInfo
+                {
+                    FileName = path,
+                    UseShellExecute = true
+                });
+            }
+            catch (Exception ex)
+            {
+                AppMessageDialog.ShowInfo(this, "Datamark Generator", ex.Message, AppMessageKind.Error, _currentThemeMode);
+            }
         }
 
         private void GeneratorNavButton_Click(object sender, RoutedEventArgs e)

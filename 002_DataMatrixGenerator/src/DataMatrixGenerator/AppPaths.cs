@@ -60,11 +60,15 @@ namespace DataMatrixGenerator
             }
         }
 
+        /// <summary>
+        /// C:\Program Files\Raltanor\QR_Generator_Setup.exe, the installer's saved copy that the
+        /// uninstall entry starts. Only administrators can write beside it, unlike the data folder.
+        /// </summary>
         public static string DownloadedInstallerPath
         {
             get
             {
-                return Path.Combine(DataDirectory, InstallerFileName);
+                return Path.Combine(Path.GetDirectoryName(InstallDirectory), InstallerFileName);
             }
         }
 

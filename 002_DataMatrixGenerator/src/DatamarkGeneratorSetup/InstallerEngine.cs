@@ -86,10 +86,8 @@ namespace DatamarkGeneratorSetup
             ExtractResource(PayloadConfigResourceName, InstalledClientPath + ".config");
             log("Файлы программы распакованы.");
 
-            // The data folder rights are set before the installer copy is placed inside it,
-            // because that copy replaces its inherited rights with its own.
             PrepareDataDirectory(log);
-            CopySelfToDataDirectory(log);
+            CopySelfToCompanyFolder(log);
             RemoveInstallerFromInstallDirectory(log);
             CreateStartMenuShortcut(log);
             // This runs last because it reads the version and size of the files just extracted.
@@ -197,7 +195,7 @@ namespace DatamarkGeneratorSetup
             }
         }
 
-        private static void CopySelfToDataDirectory(Action<string> log)
+        private static void CopySelfToCompanyFolder(Action<string> log)
         {
             try
             {
@@ -211,7 +209,7 @@ namespace DatamarkGeneratorSetup
                     return;
                 }
 
-                Directory.CreateDirectory(AppPaths.DataDirectory);
+                Directory.CreateDirectory(Path.GetDirectoryName(downloadedPath));
                 // Overwrites any earlier copy. This file is what UninstallString launches.
                 File.Copy(currentPath, downloadedPath, true);
                 RestrictInstallerCopyAccess(downloadedPath);
@@ -226,8 +224,8 @@ namespace DatamarkGeneratorSetup
         private static void RestrictInstallerCopyAccess(string path)
         {
             var security = new System.Security.AccessControl.FileSecurity();
-            // Drops inherited rules without keeping them, so the data folder's Users Modify rule
-            // does not apply. Users can run this file but not replace it.
+            // Drops inherited rules without keeping them, so only the rules below apply. Users can
+            // run this file but not replace it.
             security.SetAccessRuleProtection(true, false);
             security.AddAccessRule(new System.Security.AccessControl.FileSystemAccessRule(
                 new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.LocalSystemSid, null),

@@ -57,7 +57,7 @@ namespace DataMatrixGenerator.Gui
             if (_lastLicenseStatus == null && string.IsNullOrWhiteSpace(_lastLicenseError))
             {
                 await RefreshLicenseStatusAsync();
-                }
+            }
         }
 
         private async void RefreshButton_Click(object sender, RoutedEventArgs e)
@@ -180,8 +180,8 @@ namespace DataMatrixGenerator.Gui
             // The placeholder badge and texts show while the status is fetched. The button stays
             // disabled until the card has been redrawn, so refreshes never overlap.
             RefreshButton.IsEnabled = false;
-            BadgeBorder.Background = (SolidColorBrush)GetBrush("BadgeDemoBrush");
-            BadgeTextBlock.Foreground = (SolidColorBrush)GetBrush("BadgeDemoTextBrush");
+            BadgeBorder.Background = GetBrush("BadgeDemoBrush");
+            BadgeTextBlock.Foreground = GetBrush("BadgeDemoTextBrush");
             BadgeTextBlock.Text = "Проверка...";
             LicenseNameTextBlock.Text = "Получение информации о лицензии...";
             DetailsTextBlock.Text = string.Empty;
@@ -222,8 +222,8 @@ namespace DataMatrixGenerator.Gui
             {
                 if (_lastLicenseStatus.IsLicensed)
                 {
-                    BadgeBorder.Background = (SolidColorBrush)GetBrush("BadgeOkBrush");
-                    BadgeTextBlock.Foreground = (SolidColorBrush)GetBrush("BadgeOkTextBrush");
+                    BadgeBorder.Background = GetBrush("BadgeOkBrush");
+                    BadgeTextBlock.Foreground = GetBrush("BadgeOkTextBrush");
                     BadgeTextBlock.Text = "Лицензия активна";
                     LicenseNameTextBlock.Text = string.IsNullOrWhiteSpace(_lastLicenseStatus.LicenseName)
                         ? "Лицензированная копия"
@@ -236,8 +236,8 @@ namespace DataMatrixGenerator.Gui
 
                 if (_lastLicenseStatus.ServerError)
                 {
-                    BadgeBorder.Background = (SolidColorBrush)GetBrush("BadgeErrorBrush");
-                    BadgeTextBlock.Foreground = (SolidColorBrush)GetBrush("BadgeErrorTextBrush");
+                    BadgeBorder.Background = GetBrush("BadgeErrorBrush");
+                    BadgeTextBlock.Foreground = GetBrush("BadgeErrorTextBrush");
                     BadgeTextBlock.Text = "Нет связи с сервером";
                     LicenseNameTextBlock.Text = "Сервер лицензирования недоступен";
                     DetailsTextBlock.Text = string.IsNullOrWhiteSpace(_lastLicenseStatus.Message)
@@ -246,8 +246,8 @@ namespace DataMatrixGenerator.Gui
                     return;
                 }
 
-                BadgeBorder.Background = (SolidColorBrush)GetBrush("BadgeDemoBrush");
-                BadgeTextBlock.Foreground = (SolidColorBrush)GetBrush("BadgeDemoTextBrush");
+                BadgeBorder.Background = GetBrush("BadgeDemoBrush");
+                BadgeTextBlock.Foreground = GetBrush("BadgeDemoTextBrush");
                 BadgeTextBlock.Text = "Бесплатный режим";
                 LicenseNameTextBlock.Text = "Лицензия не подтверждена";
                 // Unlike the other branches, this one has no fallback text, so an empty Message
@@ -256,8 +256,8 @@ namespace DataMatrixGenerator.Gui
                 return;
             }
 
-            BadgeBorder.Background = (SolidColorBrush)GetBrush("BadgeErrorBrush");
-            BadgeTextBlock.Foreground = (SolidColorBrush)GetBrush("BadgeErrorTextBrush");
+            BadgeBorder.Background = GetBrush("BadgeErrorBrush");
+            BadgeTextBlock.Foreground = GetBrush("BadgeErrorTextBrush");
             BadgeTextBlock.Text = "Нет данных";
             LicenseNameTextBlock.Text = "Не удалось получить сведения о лицензии";
             DetailsTextBlock.Text = string.IsNullOrWhiteSpace(_lastLicenseError)

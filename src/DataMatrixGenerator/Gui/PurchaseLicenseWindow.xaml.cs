@@ -130,7 +130,7 @@ namespace DataMatrixGenerator.Gui
         private void SetStatus(string message, bool isError)
         {
             StatusTextBlock.Text = message;
-            StatusTextBlock.Foreground = (System.Windows.Media.Brush)Theme.GetBrush(this, isError ? "DangerBrush" : "TextSecondaryBrush");
+            StatusTextBlock.Foreground = Theme.GetBrush(this, isError ? "DangerBrush" : "TextSecondaryBrush");
         }
     }
 }

@@ -64,7 +64,7 @@ namespace DataMatrixGenerator
         /// C:\Program Files\Raltanor\QR_Generator_Setup.exe, the installer's saved copy that the
         /// uninstall entry starts. Only administrators can write beside it, unlike the data folder.
         /// </summary>
-        public static string DownloadedInstallerPath
+        public static string InstallerCopyPath
         {
             get
             {

@@ -7,9 +7,9 @@ namespace DataMatrixGenerator
     internal static class ClientUpdater
     {
         /// <summary>
-        /// Downloads the installer named by the license server into the user's temp folder. Not
-        /// into the data folder: the installer's own copy there is read-only for users and is what
-        /// the uninstall entry starts. A failed download throws, and its message is shown to the user.
+        /// Downloads the installer named by the license server into the user's temp folder, not
+        /// over the installer's own copy (AppPaths.InstallerCopyPath), which only administrators
+        /// can write. A failed download throws, and its message is shown to the user.
         /// </summary>
         public static string DownloadInstaller(string url)
         {

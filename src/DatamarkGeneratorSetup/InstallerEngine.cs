@@ -26,7 +26,7 @@ namespace DatamarkGeneratorSetup
 
         public static string InstalledClientPath
         {
-            get { return DataMatrixGenerator.AppPaths.InstalledClientPath; }
+            get { return AppPaths.InstalledClientPath; }
         }
 
         public static Version GetInstalledVersion()
@@ -138,7 +138,7 @@ namespace DatamarkGeneratorSetup
         private static void StopRunningClient(Action<string> log)
         {
             // GetProcessesByName expects the name without the ".exe" extension.
-            var processName = Path.GetFileNameWithoutExtension("DatamarkGeneratorNet45.exe");
+            var processName = Path.GetFileNameWithoutExtension(AppPaths.ClientExecutableName);
             var processes = Process.GetProcessesByName(processName);
             if (processes.Length == 0)
             {
@@ -200,20 +200,20 @@ namespace DatamarkGeneratorSetup
             try
             {
                 var currentPath = GetCurrentExecutablePath();
-                var downloadedPath = AppPaths.DownloadedInstallerPath;
+                var copyPath = AppPaths.InstallerCopyPath;
                 // When running from the saved copy itself, copying onto its own path would fail,
                 // so only the rights are reapplied.
-                if (string.Equals(currentPath, downloadedPath, StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(currentPath, copyPath, StringComparison.OrdinalIgnoreCase))
                 {
-                    RestrictInstallerCopyAccess(downloadedPath);
+                    RestrictInstallerCopyAccess(copyPath);
                     return;
                 }
 
-                Directory.CreateDirectory(Path.GetDirectoryName(downloadedPath));
+                Directory.CreateDirectory(Path.GetDirectoryName(copyPath));
                 // Overwrites any earlier copy. This file is what UninstallString launches.
-                File.Copy(currentPath, downloadedPath, true);
-                RestrictInstallerCopyAccess(downloadedPath);
-                log("Деинсталлятор сохранён: " + downloadedPath);
+                File.Copy(currentPath, copyPath, true);
+                RestrictInstallerCopyAccess(copyPath);
+                log("Деинсталлятор сохранён: " + copyPath);
             }
             catch (Exception ex)
             {
@@ -246,7 +246,7 @@ namespace DatamarkGeneratorSetup
         {
             try
             {
-                var installerInInstallDirectory = Path.Combine(AppPaths.InstallDirectory, "QR_Generator_Setup.exe");
+                var installerInInstallDirectory = Path.Combine(AppPaths.InstallDirectory, AppPaths.InstallerFileName);
                 if (!File.Exists(installerInInstallDirectory))
                 {
                     return;
@@ -325,7 +325,7 @@ namespace DatamarkGeneratorSetup
                 // Null here means the client file is missing or unreadable; the entry then shows
                 // 1.0.0.0.
                 var installedVersion = GetInstalledVersion() ?? new Version(1, 0, 0, 0);
-                var uninstallString = "\"" + AppPaths.DownloadedInstallerPath + "\" /uninstall";
+                var uninstallString = "\"" + AppPaths.InstallerCopyPath + "\" /uninstall";
                 var estimatedSizeKb = GetDirectorySizeKb(AppPaths.InstallDirectory);
 
                 // The 64-bit view keeps the key out of WOW6432Node when this process runs as
@@ -341,7 +341,7 @@ namespace DatamarkGeneratorSetup
 
                     key.SetValue("DisplayName", ProductDisplayName);
                     key.SetValue("DisplayVersion", installedVersion.ToString());
-                    key.SetValue("Publisher", "Raltanor");
+                    key.SetValue("Publisher", Publisher);
                     key.SetValue("DisplayIcon", InstalledClientPath);
                     key.SetValue("InstallLocation", AppPaths.InstallDirectory);
                     key.SetValue("UninstallString", uninstallString);
